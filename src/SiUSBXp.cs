@@ -26,7 +26,7 @@ namespace SolvoZo.SoundSign
         [DllImport("SiUSBXp.dll")]
         extern unsafe static Status SI_CheckRXQueue(UInt32 handle, ref UInt32 bytesInQueue, ref UInt32 queueStatus);
 
-        //setupap.dll imports
+        //setupapi.dll imports
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         public struct SP_DEVINFO_DATA
         {
