@@ -146,20 +146,19 @@ namespace SolvoZo.SoundSign
                 // If the count cannot be read, the empty array is returned.
                 if (SI_GetNumDevices(out numDevs) == Status.SI_SUCCESS)
                 {
-                    devList = new string[(numDevs)];
+                    devList = new string[numDevs];
                     for (UInt32 i = 0; i < numDevs; i++)
                     {
                         // The buffer starts zero-filled, so unused bytes decode to '\0' and are
                         // removed by the Trim below.
-                        byte[] devString = new byte[(SI_MAX_DEVICE_STRLEN)];
+                        byte[] devString = new byte[SI_MAX_DEVICE_STRLEN];
                         fixed (byte* pDevString = devString)
                         {
                             // When a product string cannot be read, that slot stays null, so
                             // callers must allow null entries.
                             if (SI_GetProductString(i, pDevString, SI_RETURN_DESCRIPTION) == Status.SI_SUCCESS)
                             {
-                                string ss = new ASCIIEncoding().GetString(devString, 0, devString.Length);
-                                devList[i] = ss.Trim('\0', '\r', '\n', ' ');
+                                devList[i] = new ASCIIEncoding().GetString(devString, 0, devString.Length).Trim('\0', '\r', '\n', ' ');
                             }
                         }
                     }
@@ -277,7 +276,6 @@ namespace SolvoZo.SoundSign
                 SP_DEVINFO_DATA spData = default(SP_DEVINFO_DATA);
                 UInt32 devIndex = 0;
 
-                spData = new SP_DEVINFO_DATA();
                 // setupapi requires cbSize to be set before SetupDiEnumDeviceInfo fills the
                 // structure.
                 spData.cbSize = Marshal.SizeOf(spData);
