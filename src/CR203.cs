@@ -656,22 +656,22 @@ namespace SolvoZo.SoundSign
             // array with no exception.
             comms.Reset();
             float conversionFactor = 0;
-            float conversionMaxSampling = 0;
+            float conversionOffset = 0;
             if (TriggerLevel >= 80)
             {
                 conversionFactor = 4.69f;
-                conversionMaxSampling = 1.6f;
+                conversionOffset = 1.6f;
             }
             else
             {
                 conversionFactor = 4.69f;
-                conversionMaxSampling = 1.6f;
+                conversionOffset = 1.6f;
             }
 
             for (int i = 0; i < data.Count; i ++)
 			{
                 //Linear: Result = 4.69 x Input + 1.6
-                data[i] = (float)Math.Round((conversionFactor * data[i] + conversionMaxSampling), 1);
+                data[i] = (float)Math.Round((conversionFactor * data[i] + conversionOffset), 1);
                 // Results below 10 dB after rounding are reported as 0; for example an input of
                 // 1.5 gives 4.69 * 1.5 + 1.6 = 8.635, which rounds to 8.6 and becomes 0.
                 if (data[i] < 10)
