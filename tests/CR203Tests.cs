@@ -8,7 +8,7 @@ using Xunit;
 namespace SolvoZo.SoundSign.Tests
 {
     /// <summary>
-    /// Jobs of the library run against the stand-in driver in stubs/, on logger images written to a
+    /// The library's functions run against the stand-in driver in stubs/, on logger images written to a
     /// temporary folder. The stand-in keeps one device table per process, so these tests stay in one
     /// class and never run in parallel.
     /// </summary>
